@@ -123,7 +123,9 @@ def test_tray_menu(install):
     def menu(item_y):
         before = set(xdotool('search', '--onlyvisible', '--name', ''))
         xdotool(*icon, 'click', '3')
-        popup = wait(lambda: sorted(set(xdotool('search', '--onlyvisible', '--name', '')) - before))[0]
+        # The menu, not the icon's tooltip: a new window taller than a line.
+        popup = wait(lambda: [w for w in set(xdotool('search', '--onlyvisible', '--name', '')) - before
+                              if int(dict(f.split('=') for f in xdotool('getwindowgeometry', '--shell', w))['HEIGHT']) > 50])[0]
         xdotool('mousemove', '--window', popup, '60', str(item_y), 'click', '1')
 
     xdotool(*icon, 'click', '--repeat', '2', '--delay', '100', '1')
