@@ -62,7 +62,7 @@ class Install:
         self.dir.mkdir()
         shutil.copy(EXE, self.dir)
         for name in ('app-1.0', 'runtime-py3'):
-            shutil.copytree(STUBS / name, self.dir / name, symlinks=True)
+            shutil.copytree(STUBS / name, self.dir / name)
         self.write('current.txt', '1.0')
         self.proc = None
 

@@ -96,7 +96,7 @@ def test_restart_request_boots_the_service_again(install):
 def test_crashes_restart_the_service_three_times_in_ten_minutes(install):
     install.start(AIHOT_NO_WINDOW='1')
     pid = install.ready()
-    for crash in range(3):
+    for _ in range(3):
         os.remove(install.dir / 'last_good.txt')
         os.kill(pid, 9)
         pid = install.ready()
