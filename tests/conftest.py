@@ -49,8 +49,9 @@ def display():
     tray = subprocess.Popen(['trayer', '--edge', 'bottom', '--align', 'right', '--widthtype', 'request'],
                             stderr=subprocess.DEVNULL)
     yield
-    tray.kill()
-    xvfb.kill()
+    for proc in (tray, xvfb):
+        proc.kill()
+        proc.wait()
 
 
 class Install:
@@ -116,9 +117,12 @@ class Install:
 def install(tmp_path):
     inst = Install(tmp_path)
     yield inst
-    if inst.proc and inst.proc.poll() is None:
+    if inst.proc:
         inst.proc.kill()
         inst.proc.wait()
-    pid = inst.ping()
-    if pid:
-        os.kill(pid, 9)
+    for proc in Path('/proc').iterdir():  # the services the launcher started run in the install
+        try:
+            if os.readlink(proc / 'cwd').startswith(str(inst.dir)):
+                os.kill(int(proc.name), 9)
+        except (OSError, ValueError):
+            pass
