@@ -34,6 +34,12 @@ def main(argv):
             exit_code.append(EXIT_CODES[self.path])
             server.shutdown()
 
+        def log_message(self, fmt, *args):
+            try:
+                super().log_message(fmt, *args)
+            except OSError:
+                pass  # the launcher that read this output has gone: keep serving, to be reused
+
         def reply(self, status, kind, body):
             data = body.encode('utf-8')
             self.send_response(status)
