@@ -65,6 +65,8 @@ internal class Launcher
     // 当时的 Boot 线程可能还在等服务自然退出（restart/update），此时 bootLock 会让新的 Boot 排队
     private volatile bool booting;
     private readonly object bootLock = new object();
+    // stdout and stderr are read on two threads; appends to the console log take turns
+    private readonly object logLock = new object();
 
     public Launcher()
     {
@@ -114,10 +116,14 @@ internal class Launcher
         // server would fail to bind, so the user is asked first.
         if (PortBusy())
         {
+            // netstat and the wait after the kill run on a pool thread, so the window stays responsive
             ShowError("端口 " + port + " 被另一个程序占用，可能是上次没有完全退出的知乎运营ai员工。", "关闭旧进程并重试", delegate
             {
-                KillPortOwner();
-                Retry();
+                ThreadPool.QueueUserWorkItem(delegate
+                {
+                    KillPortOwner();
+                    Retry();
+                });
             }, "查看日志", OpenLogs);
             return;
         }
@@ -196,8 +202,11 @@ internal class Launcher
         {
             // A null Data marks the end of a stream, not a line, so nothing is logged for it.
             if (e.Data == null) return;
-            try { File.AppendAllText(logPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + e.Data + "\r\n", Encoding.UTF8); }
-            catch { }
+            lock (logLock)
+            {
+                try { File.AppendAllText(logPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + e.Data + "\r\n", Encoding.UTF8); }
+                catch { }
+            }
         };
 
         try
