@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -61,7 +62,7 @@ internal class Launcher
     private Process server;
     private string version = "";
     private bool quitting;
-    private readonly System.Collections.Generic.List<DateTime> crashes = new System.Collections.Generic.List<DateTime>();
+    private readonly List<DateTime> crashes = new List<DateTime>();
     // 当时的 Boot 线程可能还在等服务自然退出（restart/update），此时 bootLock 会让新的 Boot 排队
     private volatile bool booting;
     private readonly object bootLock = new object();
